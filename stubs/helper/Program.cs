@@ -68,7 +68,7 @@ static class Program {
 
     static int SelfTest(string wgt) {
         try {
-            using (ZipArchive zip = ZipFile.OpenRead(wgt)) {
+            using (ZipArchive zip = new ZipArchive(File.OpenRead(wgt))) {
                 if (zip.GetEntry("config.xml") != null) return 0;
             }
             Console.Error.WriteLine("selftest: no config.xml in " + wgt);
