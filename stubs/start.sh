@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the stand-ins (run as root): builds the helper stand-in, makes a certificate for
 # tvsetup.example that the system and Mono trust, maps that name to 127.0.0.1 and (re)starts the
-# download site stand-in on 127.0.0.1:443. Starting it twice stops the first site and starts anew.
+# download site stand-in on 127.0.0.1:443. Starting it again stops the running site first.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 out=$here/out
@@ -26,9 +26,9 @@ if ! cmp -s "$out/ca.crt" /usr/local/share/ca-certificates/caltatec-stub.crt; th
 fi
 grep -q "tvsetup.example" /etc/hosts || echo "127.0.0.1 tvsetup.example" >> /etc/hosts
 
-if [ -f "$out/site.pid" ]; then kill "$(cat "$out/site.pid")" 2>/dev/null || true; sleep 1; fi
+# Stops a site started before, from this checkout or another, which holds the port.
+if pkill -f "site.py .*/www " ; then sleep 1; fi
 nohup python3 "$here/site.py" "$out/www" "$out/site.crt" "$out/site.key" > "$out/site.log" 2>&1 &
-echo $! > "$out/site.pid"
 for i in $(seq 50); do
     grep -q serving "$out/site.log" && exit 0
     sleep 0.2
