@@ -255,6 +255,7 @@ static class Helper {
 
         string logDir = Path.Combine(Root, "logs");
         Directory.CreateDirectory(logDir);
+        using (process)
         using (StreamWriter log = new StreamWriter(Path.Combine(logDir, "samsung.log"), true, new UTF8Encoding(false))) {
             log.WriteLine();
             // Each run gets a timestamped header that names only the first word of args, such as
