@@ -3,7 +3,7 @@
  * TVs or run the install, and turns each JSON line the helper prints on standard output into a
  * list entry, status text or a progress value. Helper holds the shared state: the download URLs
  * and SHA-256 values, the resolved paths Exe and Wgt, and the one running child process.
- * EnsureHelper must run before Run, because Run starts whatever Exe holds, and Unpack must run
+ * EnsureHelper must run before Run, because Run starts whatever Exe holds, and EnsureFiles must run
  * before an install reads Wgt. Worker threads do the slow work, and every control change they make
  * is posted back through Ui.
  */
@@ -39,9 +39,9 @@ static class Program {
 
     static int SelfTest() {
         try {
-            // Unpack with a null callback downloads or reuses both files without progress
+            // EnsureFiles with a null callback downloads or reuses both files without progress
             // messages, so Exe and Wgt are set before Run needs them.
-            Helper.Unpack(null);
+            Helper.EnsureFiles(null);
             Dictionary<string, object> sample = Helper.Parse("{\"event\":\"step\",\"step\":\"install\",\"text\":\"TV\\u0027de kuruluyor\\u2026\",\"percent\":40}");
             bool jsonOk = sample != null && Helper.Text(sample, "text") == "TV'de kuruluyor…" && Helper.Number(sample, "percent") == 40;
             string ip = Helper.LocalIp();
@@ -161,7 +161,7 @@ static class Helper {
     /// The helper comes first, then the app package capped at 2 MB (2,097,152 bytes); an exception
     /// from the first stops the second.
     /// </summary>
-    public static void Unpack(Action<string> say) {
+    public static void EnsureFiles(Action<string> say) {
         EnsureHelper(say);
         Wgt = Fetch("Caltatec.wgt", wgtUrl, wgtHash, 2 * 1024 * 1024, say);
     }
@@ -655,7 +655,7 @@ sealed class KurForm : Form {
         // code keep only the last error event.
         string error = null, hint = null, code = null, doneText = null;
         Background(delegate {
-            Helper.Unpack(Say);
+            Helper.EnsureFiles(Say);
             // The IP goes in unquoted because it matched digits and dots only; the two paths are
             // quoted.
             string args = "install --host " + ip + " --wgt " + Helper.Quote(Helper.Wgt)
