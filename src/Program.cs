@@ -116,8 +116,7 @@ static class Helper {
             r.UserAgent = "RallaRa/1.1";
             using (HttpWebResponse response = (HttpWebResponse)r.GetResponse())
             using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) {
-                string body = sr.ReadToEnd();
-                Dictionary<string, object> m = Parse(body);
+                Dictionary<string, object> m = Parse(sr.ReadToEnd());
                 if (m != null) {
                     // Text returns "" for a missing key, so ToUpperInvariant never sees null, and
                     // lowercase hex in the manifest still matches Hash output.
